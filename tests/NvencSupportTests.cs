@@ -13,7 +13,7 @@ public class NvencSupportTests
     }
 
     [Fact]
-    public async Task RunAsyncKillsAToolThatOutlivesItsTimeout()
+    public async Task RunAsyncGivesUpOnAToolThatOutlivesItsTimeout()
     {
         var started = DateTime.UtcNow;
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
