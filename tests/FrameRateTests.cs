@@ -40,6 +40,14 @@ public class FrameRateTests
         Assert.Equal(FrameRate.Default, rate);
     }
 
+    [Fact]
+    public void AnUnsetRateEqualsTheDefaultItReports()
+    {
+        FrameRate unset = default;
+        Assert.Equal(FrameRate.Default, unset);
+        Assert.Equal(FrameRate.Default.GetHashCode(), unset.GetHashCode());
+    }
+
     [Theory]
     [InlineData(23.976, "24000/1001")]
     [InlineData(25.0002, "25/1")]

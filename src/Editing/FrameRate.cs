@@ -22,8 +22,8 @@ public readonly struct FrameRate : IEquatable<FrameRate>
 
     public FrameRate(int num, int den)
     {
-        // Non-positive parts fall back to 60/1, so every stored value is positive and reduced,
-        // which is what lets Equals compare fields directly.
+        // Non-positive parts fall back to 60/1, so every stored value is positive and reduced;
+        // Equals compares Num and Den, so an unset (default) value equals the 60/1 it reports.
         if (num <= 0 || den <= 0) { num = 60; den = 1; }
         int g = Gcd(num, den);
         _num = num / g;
@@ -159,7 +159,7 @@ public readonly struct FrameRate : IEquatable<FrameRate>
 
     public override int GetHashCode()
     {
-        return EqualityComparer<int>.Default.GetHashCode(_num) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(_den);
+        return EqualityComparer<int>.Default.GetHashCode(Num) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(Den);
     }
 
     public override bool Equals(object? obj)
@@ -169,7 +169,7 @@ public readonly struct FrameRate : IEquatable<FrameRate>
 
     public bool Equals(FrameRate other)
     {
-        return EqualityComparer<int>.Default.Equals(_num, other._num) && EqualityComparer<int>.Default.Equals(_den, other._den);
+        return EqualityComparer<int>.Default.Equals(Num, other.Num) && EqualityComparer<int>.Default.Equals(Den, other.Den);
     }
 }
 
