@@ -5,10 +5,10 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-[JsonConverter(typeof(FrameRateJsonConverter))]
 /// <summary>
 /// 영상·클립·트랙·렌더가 공유하는 프레임률 값. 소수는 그대로 가능한 값은 유리수로 보관한다.
 /// </summary>
+[JsonConverter(typeof(FrameRateJsonConverter))]
 public readonly struct FrameRate : IEquatable<FrameRate>
 {
     public static FrameRate Default { get; } = new(60, 1);
@@ -36,7 +36,7 @@ public readonly struct FrameRate : IEquatable<FrameRate>
     /// <summary>프레임→초 (float accumulation 금지).</summary>
     public double ToSeconds(long frames) => frames * (double)Den / Num;
     public decimal ToSecondsExact(long frames) =>
-        (decimal)frames * (decimal)Den / (decimal)Num;
+        (decimal)frames * Den / Num;
     public string SecondsText(long frames) =>
         decimal.Round(ToSecondsExact(frames), 9)
             .ToString("0.#########", CultureInfo.InvariantCulture);
