@@ -112,7 +112,7 @@ public static class EncodingProfile
         // Zero or a negative value means "unset" and falls back to the default rate. Out-of-range
         // values are clamped instead of rejected.
         if (bitrate <= 0) bitrate = LegacyBitrate;
-        bitrate = (int)Math.Clamp(bitrate, MinBitrate, MaxBitrate);
+        bitrate = Math.Clamp(bitrate, MinBitrate, MaxBitrate);
         var rate = bitrate.ToString(CultureInfo.InvariantCulture);
         var args = new List<string>
         {
@@ -138,7 +138,7 @@ public static class EncodingProfile
         // Uses the same fallback and clamp as VideoArguments, so both paths give identical
         // bitrates for the same input.
         if (bitrate <= 0) bitrate = LegacyBitrate;
-        bitrate = (int)Math.Clamp(bitrate, MinBitrate, MaxBitrate);
+        bitrate = Math.Clamp(bitrate, MinBitrate, MaxBitrate);
         var rate = bitrate.ToString(CultureInfo.InvariantCulture);
         return ["-c:v", "libx264", "-preset", "veryfast", "-b:v", rate, "-maxrate", rate,
             "-bufsize", (bitrate * 2L).ToString(CultureInfo.InvariantCulture), "-r", fps.ToString(CultureInfo.InvariantCulture),
