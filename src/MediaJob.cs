@@ -22,15 +22,14 @@ public static class NvencSupport {
   // Width and height are forced even and at least 2, since chroma-subsampled encodes need even
   // dimensions; e.g. 321x181 becomes 320x180, and 1x0 becomes 2x2.
   List<string> arguments = ["-v", "error", "-f", "lavfi", "-i",
-   $"color=size={Math.Max(2,width&~1)}x{Math.Max(2,height&~1)}:rate=60",
+   $"color=size={Math.Max(2,width&~1)}x{Math.Max(2,height&~1)}:rate={EncodingProfile.Fps}",
    "-frames:v", "1"];
   // The trial uses fixed 60 fps and 10 Mbps so only the codec choice decides the outcome.
-  arguments.AddRange(EncodingProfile.VideoArguments(60, codec, 10_000_000, false));
+  arguments.AddRange(EncodingProfile.VideoArguments(EncodingProfile.Fps, codec, 10_000_000, false));
   arguments.AddRange(["-f", "null", "-"]);
-  string[] args = arguments.ToArray();
   // Returns null only when the one-frame trial encode succeeds; any failure becomes a readable
   // message instead of an exception.
-  try { await MediaTools.RunAsync("ffmpeg", TimeSpan.FromSeconds(10), args).ConfigureAwait(false); return null; }
+  try { await MediaTools.RunAsync("ffmpeg", TimeSpan.FromSeconds(10), [.. arguments]).ConfigureAwait(false); return null; }
   catch (OperationCanceledException) { return "NVENC 확인 시간 초과"; }
   catch (IOException error) { return "GPU/드라이버 또는 선택 코덱을 확인하세요. " + error.Message.Trim(); }
   catch (Exception error) { return error.Message; }
@@ -40,7 +39,9 @@ public static class NvencSupport {
 /// <summary>
 /// Bitrate 0 is the default alongside ReferenceMbps 60.
 /// </summary>
-public record RecordingOptions(int Fps=60,string Codec="h264_nvenc",
+public record RecordingOptions(int Fps=EncodingProfile.Fps,string Codec=EncodingProfile.DefaultCodec,
  bool SystemAudio=true,bool Microphone=false,double SystemVolume=1,double MicVolume=1,
- string Preset="60h",int ReferenceMbps=60,int Bitrate=0,bool CaptureCursor=false,
- string MicDevice="",string SystemDevice="",int SampleRate=48_000,int Channels=2,int AudioKbps=192);
+ string Preset=EncodingProfile.DefaultPreset,int ReferenceMbps=60,int Bitrate=0,bool CaptureCursor=false,
+ string MicDevice=AudioDeviceIds.DefaultId,string SystemDevice=AudioDeviceIds.DefaultId,
+ int SampleRate=EncodingProfile.DefaultSampleRate,int Channels=EncodingProfile.DefaultChannels,
+ int AudioKbps=EncodingProfile.DefaultAudioKbps);
