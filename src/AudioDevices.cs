@@ -14,10 +14,10 @@ public sealed record AudioDevice(string Id, string Name)
 
 public static class AudioDevices
 {
-    public const string DefaultId = "";
+    public const string DefaultId = AudioDeviceIds.DefaultId;
     public const string DefaultName = "기본 장치";
     /// <summary>장치 ID 최대 길이. 형식 제한이 아니라 문자열 비교·저장 비용을 막는 상한이다.</summary>
-    public const int MaxIdLength = 260;
+    public const int MaxIdLength = AudioDeviceIds.MaxIdLength;
 
     /// <summary>입력 또는 출력 장치를 나열한다. 맨 앞은 항상 OS 기본 장치.</summary>
     public static IReadOnlyList<AudioDevice> List(DataFlow flow)
